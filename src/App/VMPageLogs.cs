@@ -1,0 +1,12 @@
+using StockSharp.Localization;
+
+namespace StockSharp.Installer.UI
+{
+	public class VMPageLogs : VMPage
+	{
+		public VMPageLogs()
+		{
+			Header = LocalizedStrings.Str3237;
+		}
+	}
+}
