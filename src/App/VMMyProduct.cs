@@ -241,7 +241,7 @@ namespace StockSharp.Installer.UI
 			if (IsNew)
 				return;
 
-			SetFromMessageAsync(Message, _savedUserAccessList ?? new long[] { }).Wait();
+			SetFromMessageAsync(Message, _savedUserAccessList ?? new HashSet<long>()).Wait();
 		}
 
 		private void ValidateBeforeSaveProduct()

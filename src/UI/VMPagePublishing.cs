@@ -42,8 +42,8 @@ namespace StockSharp.Installer.UI
 
 			_pages = new List<VMPage>
 			{
-				PageMyProducts	= new VMPageMyProducts(this),
-				PagePublish		= new VMPagePublish(this)
+				(PageMyProducts	= new VMPageMyProducts(this)),
+				(PagePublish		= new VMPagePublish(this))
 			};
 
 			var provider = ConfigManager.GetService<ProductProvider>();

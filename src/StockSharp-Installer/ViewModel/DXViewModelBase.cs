@@ -44,7 +44,7 @@ public class DXViewModelBase : DevExpress.Mvvm.ViewModelBase, ILogReceiver, IDis
 
 	Guid ILogSource.Id => _log.Id;
 
-	string ILogSource.Name
+	public string Name
 	{
 		get => _log.Name;
 		set => _log.Name = value;

@@ -49,10 +49,10 @@ namespace StockSharp.Installer.UI
 
 			_pages = new List<VMPage>
 			{
-				PageList = VMPageProductsList.Load(this),
-				PageInstallSettings = new VMPageInstallSettings(this),
-				PageInstallActions = new VMPageInstallActions(this),
-				PageDetails = new VMPageProductDetails(this),
+				(PageList = VMPageProductsList.Load(this)),
+				(PageInstallSettings = new VMPageInstallSettings(this)),
+				(PageInstallActions = new VMPageInstallActions(this)),
+				(PageDetails = new VMPageProductDetails(this)),
 			};
 
 			SetActivePage(PageList);

@@ -122,7 +122,7 @@ namespace StockSharp.Installer.UI.Xaml
 
 		public void ShowMainWindow()
 		{
-			if (base.MainWindow is not MainWindow)
+			if (base.MainWindow is not Xaml.MainWindow)
 			{
 				var window = new MainWindow()
 				{

@@ -15,6 +15,7 @@ namespace StockSharp.Installer.UI.Xaml
 	using DevExpress.Xpf.Core;
 
 	using StockSharp.Xaml;
+	using StockSharp.Community;
 
 	/// <summary>
 	/// Interaction logic for MainWindow.xaml

@@ -149,7 +149,7 @@ namespace StockSharp.Installer.UI
 						break;
 					}
 
-					case ProductAction.UnInstall:
+					case ProductAction.Remove:
 					{
 						await action.Product.RemoveAsync(cts.Token);
 						break;
