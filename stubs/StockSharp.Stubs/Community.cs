@@ -1,6 +1,8 @@
 // Stand-in for the vendor's community server and its client library StockSharp.Community (not available): an in-process server keeping its data in community.json (uploads in files/ beside it) in the folder named by env var STOCKSHARP_COMMUNITY_DIR, else Paths.AppDataPath.
 using System.Security;
 using System.Text.Json;
+
+using Ecng.Common;
 using StockSharp.Configuration;
 using StockSharp.Messages;
 

@@ -105,3 +105,12 @@ public static class TaskHelper
 {
 	public static Task<T> WithCancellation<T>(this Task<T> task, CancellationToken token) => task.WaitAsync(token);
 }
+
+public enum CurrencyTypes { USD, RUB }
+
+public class Currency
+{
+	public CurrencyTypes Type { get; set; }
+	public decimal Value { get; set; }
+	public override string ToString() => $"{Value.ToString(CultureInfo.InvariantCulture)} {Type}";
+}
