@@ -50,6 +50,12 @@ namespace StockSharp.Installer.UI.Xaml
 			Height	= height;
 		}
 
+		public void ShowQuestionWindow() => Ecng.Common.IOHelper.OpenLink($"https://stocksharp.{StockSharp.Localization.LocalizedStrings.Domain}/support/", false);
+
+		private void Login_OnMouseDown(object sender, RoutedEventArgs e) => ((VMMainWindow)DataContext).HandleMouseDown();
+
+		private void MainWindow_OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) => ((VMMainWindow)DataContext).HandleVisibilityChanged(e);
+
 		private void MainWindow_OnClosing(object sender, CancelEventArgs e)
 		{
 			if (!App.Current.IsExiting)
