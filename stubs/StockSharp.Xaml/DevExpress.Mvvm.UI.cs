@@ -18,7 +18,12 @@ public class NotificationService : INotificationService
 
 	public DataTemplate CustomNotificationTemplate { get; set; }
 
-	public INotification CreatePredefinedNotification(string text1, string text2, string text3, ImageSource image = null) => new Toast(_dispatcher, () =>
+	// the program's activator, told when the user clicks a toast
+	public Type ApplicationActivator { get; set; }
+
+	private void Activate() => (ApplicationActivator is null ? null : (ToastNotificationActivator)Activator.CreateInstance(ApplicationActivator))?.OnActivate(null, []);
+
+	public INotification CreatePredefinedNotification(string text1, string text2, string text3, ImageSource image = null) => new Toast(_dispatcher, Activate, () =>
 	{
 		var texts = new StackPanel { MaxWidth = 320 };
 
@@ -34,14 +39,14 @@ public class NotificationService : INotificationService
 		return panel;
 	});
 
-	public INotification CreateCustomNotification(object viewModel) => new Toast(_dispatcher, () =>
+	public INotification CreateCustomNotification(object viewModel) => new Toast(_dispatcher, Activate, () =>
 	{
 		var content = (FrameworkElement)CustomNotificationTemplate.LoadContent();
 		content.DataContext = viewModel;
 		return content;
 	});
 
-	private sealed class Toast(Dispatcher dispatcher, Func<UIElement> createContent) : INotification
+	private sealed class Toast(Dispatcher dispatcher, Action activated, Func<UIElement> createContent) : INotification
 	{
 		private readonly TaskCompletionSource<NotificationResult> _result = new();
 		private Window _window;
@@ -70,7 +75,11 @@ public class NotificationService : INotificationService
 			};
 
 			_window.Loaded += (_, _) => (_window.Left, _window.Top) = (area.Right - _window.ActualWidth - 8, area.Bottom - _window.ActualHeight - 8);
-			_window.MouseLeftButtonUp += (_, _) => Close(NotificationResult.Activated);
+			_window.MouseLeftButtonUp += (_, _) =>
+			{
+				Close(NotificationResult.Activated);
+				activated();
+			};
 
 			new DispatcherTimer(TimeSpan.FromSeconds(7), DispatcherPriority.Normal, (s, _) =>
 			{

@@ -54,6 +54,7 @@ namespace StockSharp.Installer.UI
 				PagePublishing = new VMPagePublishing(),
 				PageSettings = VMPageSettings.Load(),
 				PageLogs = new VMPageLogs(),
+				new VMPageLicenses(),
 			};
 
 			_isAutorunEnabled = PageSettings.AutoRun;

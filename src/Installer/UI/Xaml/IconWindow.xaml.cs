@@ -22,7 +22,7 @@ namespace StockSharp.Installer.UI.Xaml
 			icon.AddMenuItem("Exit", vm.CmdExit);
 			vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.ToolTip)) icon.ToolTip = vm.ToolTip; };
 
-			var notifications = new DevExpress.Mvvm.UI.NotificationService { CustomNotificationTemplate = (DataTemplate)Resources["StillRunningTemplate"] };
+			var notifications = new DevExpress.Mvvm.UI.NotificationService { CustomNotificationTemplate = (DataTemplate)Resources["StillRunningTemplate"], ApplicationActivator = typeof(NotificationActivator) };
 			vm.Services.Add(icon);
 			vm.Services.Add(notifications);
 			App.Current.VMMain.Services.Add(notifications);
