@@ -27,7 +27,7 @@ public interface IInstallerStatusReport : ILogReceiver
 
 public static class InstallerRepoProvider
 {
-	public static bool AllowNugetCache { get; set; } = true;
+	public static bool AllowNugetCache { get; set; }
 
 	internal static bool ResolverFailed { get; set; }
 
