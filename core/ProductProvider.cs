@@ -173,7 +173,7 @@ public class ProductProvider : BaseLogReceiver
 		{
 			_checkCts = new();
 			var token = _checkCts.Token;
-			await Task.Run(() => RefreshAsync(token), token);
+			error = await Task.Run(() => RefreshAsync(token), token);
 		}
 		catch (Exception ex)
 		{
@@ -190,7 +190,8 @@ public class ProductProvider : BaseLogReceiver
 		CheckUpdatesComplete?.Invoke(error, Products);
 	}
 
-	private async Task RefreshAsync(CancellationToken token)
+	// returns the first error of a product whose versions could not be read; the others are checked all the same
+	private async Task<Exception> RefreshAsync(CancellationToken token)
 	{
 		var client = ConfigManager.GetService<IProductClient>();
 		var catalogue = client.GetProducts().Where(p => !string.IsNullOrWhiteSpace(p.PackageId)).ToDictionary(p => p.PackageId, StringComparer.OrdinalIgnoreCase);
@@ -216,32 +217,43 @@ public class ProductProvider : BaseLogReceiver
 				_products.Remove(p.ProductId);
 		}
 
-		var pre = AllowPrereleaseVersions;
-
-		foreach (var p in Products)
-		{
-			// the running installer is the installed version of its own product
-			if (p.IsInstaller && !p.IsInstalled)
-				p.Installation = new() { ProductId = p.ProductId, ProductName = p.ProductName, Version = InstallerLocator.Instance.Version, Folder = InstallerHelper.NormalizePath(Paths.InstallerDir) };
-
-			var version = await NugetHelper.GetAvailableVersionAsync(p.ProductId, pre, this, token);
-			p.AvailableVersion = version is null ? null : new(version);
-
-			PackageIdentity[] changed = null;
-
-			if (version is not null && p.InstalledVersion is { } installed && version > installed && p.Installation.Packages.Length > 0)
-			{
-				var had = p.Installation.Packages.Select(x => x.Identity).ToHashSet();
-				changed = [.. (await NugetHelper.ResolveAsync(new(p.ProductId, version), pre, this, token)).Keys.Where(x => !had.Contains(x))];
-			}
-
-			p.UpdateAvailability(changed);
-		}
-
 		added.ForEach(p => NewProduct?.Invoke(p));
 		removed.ForEach(p => RemovedProduct?.Invoke(p));
 
+		var pre = AllowPrereleaseVersions;
+		Exception error = null;
+
+		foreach (var p in Products)
+		{
+			try
+			{
+				// the running installer is the installed version of its own product
+				if (p.IsInstaller && !p.IsInstalled)
+					p.Installation = new() { ProductId = p.ProductId, ProductName = p.ProductName, Version = InstallerLocator.Instance.Version, Folder = InstallerHelper.NormalizePath(Paths.InstallerDir) };
+
+				var version = await NugetHelper.GetAvailableVersionAsync(p.ProductId, pre, this, token);
+				p.AvailableVersion = version is null ? null : new(version);
+
+				PackageIdentity[] changed = null;
+
+				if (version is not null && p.InstalledVersion is { } installed && version > installed && p.Installation.Packages.Length > 0)
+				{
+					var had = p.Installation.Packages.Select(x => x.Identity).ToHashSet();
+					changed = [.. (await NugetHelper.ResolveAsync(new(p.ProductId, version), pre, this, token)).Keys.Where(x => !had.Contains(x))];
+				}
+
+				p.UpdateAvailability(changed);
+			}
+			catch (Exception ex) when (!token.IsCancellationRequested)
+			{
+				this.AddErrorLog("update check of {0} failed: {1}", p.ProductId, ex);
+				error ??= ex;
+			}
+		}
+
 		foreach (var p in Products)
 			p.RaiseRefresh();
+
+		return error;
 	}
 }

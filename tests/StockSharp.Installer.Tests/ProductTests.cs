@@ -164,8 +164,28 @@ public class ProductTests
 		Assert.Null(await TestEnv.CheckAsync(provider));
 		Assert.Equal(["Acme.New"], added);
 
+		// a product added during a check that fails is announced all the same
 		TestEnv.WriteNuGetConfig(env.StockSharpFeed, Path.Combine(env.Root, "missing"));
+		TestEnv.Publish("Acme.Later");
 		Assert.NotNull(await TestEnv.CheckAsync(provider));
+		Assert.Equal(["Acme.New", "Acme.Later"], added);
+	}
+
+	[Fact]
+	public async Task UnresolvableUpdateDoesNotStopCheckOfOtherProducts()
+	{
+		using var env = new TestEnv();
+		TestEnv.Publish("Acme.App");
+		TestEnv.Publish("Acme.Other");
+		TestEnv.Pack(env.StockSharpFeed, "Acme.App", "1.0.0", ["app.txt"]);
+		var provider = await env.StartAsync();
+		await TestEnv.InstallAsync(provider, "Acme.App", env.Folder("app"));
+
+		TestEnv.Pack(env.StockSharpFeed, "Acme.App", "2.0.0", ["app.txt"], "Acme.Missing 1.0.0");
+		TestEnv.Pack(env.StockSharpFeed, "Acme.Other", "1.0.0", ["other.txt"]);
+
+		Assert.NotNull(await TestEnv.CheckAsync(provider));
+		Assert.Equal("1.0.0", provider["Acme.Other"].AvailableVersion.ToString());
 	}
 
 	[Fact]
