@@ -28,16 +28,12 @@ public static class Converter
 		if (value is T t)
 			return t;
 
-		var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
 		var culture = CultureInfo.CurrentCulture;
 
-		if (type == typeof(string))
+		if (typeof(T) == typeof(string))
 			return (T)(object)Convert.ToString(value, culture);
 
-		if (value is string s)
-			return (T)TypeDescriptor.GetConverter(type).ConvertFromString(null, culture, s);
-
-		return (T)(type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, type, culture));
+		return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromString(null, culture, (string)value);
 	}
 
 	public static void DoInCulture(CultureInfo culture, Action action)

@@ -1,15 +1,10 @@
-// Stand-in for Ecng.Localization, Ecng.Net and StockSharp.Studio.Controls (vendor libraries, not available): the installer imports the last two namespaces but calls nothing in them.
+// Stand-in for Ecng.Localization and StockSharp.Studio.Controls (vendor libraries, not available): the installer imports the last namespace but calls nothing in it.
 namespace Ecng.Localization
 {
 	public static class LocalizationHelper
 	{
 		public static string Translate(this string text) => text;
 	}
-}
-
-namespace Ecng.Net
-{
-	internal static class NamespaceMarker;
 }
 
 namespace StockSharp.Studio.Controls

@@ -69,7 +69,7 @@ namespace Ecng.Net.BBCodes
 
 	internal sealed class TextNode(string text) : SequenceNode
 	{
-		internal override string ToHtml() => WebUtility.HtmlEncode(text);
+		internal override string ToHtml() => WebUtility.HtmlEncode(text).ReplaceLineEndings("<br />");
 		public override string ToText() => text;
 	}
 

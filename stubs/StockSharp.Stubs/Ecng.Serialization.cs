@@ -61,12 +61,10 @@ public class XmlSerializer<T>
 			if (value is null)
 				continue;
 
-			var e = value is SettingsStorage s ? Write(s, "Value") : new XElement("Value");
+			var e = new XElement("Value");
 			e.SetAttributeValue("name", key);
 
-			if (value is SettingsStorage)
-				e.SetAttributeValue("kind", "storage");
-			else if (value is System.Collections.IEnumerable items and not string)
+			if (value is System.Collections.IEnumerable items and not string)
 				e.Add(new XAttribute("kind", "array"), items.Cast<object>().Select(i => new XElement("Item", i.To<string>())));
 			else
 				e.Value = value.To<string>();
@@ -83,7 +81,6 @@ public class XmlSerializer<T>
 		{
 			storage.Values[(string)e.Attribute("name")] = (string)e.Attribute("kind") switch
 			{
-				"storage" => Read(e, new()),
 				"array" => e.Elements("Item").Select(i => i.Value).ToArray(),
 				_ => e.Value,
 			};

@@ -15,7 +15,7 @@ public static class LocalizedStrings
 	public static string InstallErrorFolderMustBeEmpty => "the installation folder must be empty.";
 	public static string InstallErrorSelectInstallFolder => "select an installation folder.";
 	public static string InstallPrereleaseVersionsWarning => "Pre-release versions are not fully tested and may be unstable.";
-	public static string InstallSelectPathParam => "Select the {0} folder";
+	public static string InstallSelectPathParam => "Select a folder for the {0} plugin (not the application's own folder)";
 	public static string InstallerErrorCreateDir => "Unable to create the folder.";
 	public static string InstallerUpdatesAvailable => "Updates available";
 	public static string InvalidProductAccessParams => "Your account cannot publish products with access \"{0}\".";

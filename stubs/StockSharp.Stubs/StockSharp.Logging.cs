@@ -6,7 +6,7 @@ using Ecng.Serialization;
 
 namespace StockSharp.Logging;
 
-public enum LogLevels { Inherit, Verbose, Debug, Info, Warning, Error, Off }
+public enum LogLevels { Inherit, Verbose, Debug, Info, Warning, Error }
 
 public enum SeparateByDateModes { None, SubDirectories }
 
@@ -102,16 +102,14 @@ public class LogManager
 {
 	private sealed class SourceCollection(LogManager manager) : Collection<ILogSource>
 	{
+		// a source added again (a page built anew adds the same one) is written once
 		protected override void InsertItem(int index, ILogSource item)
 		{
+			if (Contains(item))
+				return;
+
 			item.Log += manager.Write;
 			base.InsertItem(index, item);
-		}
-
-		protected override void RemoveItem(int index)
-		{
-			this[index].Log -= manager.Write;
-			base.RemoveItem(index);
 		}
 	}
 

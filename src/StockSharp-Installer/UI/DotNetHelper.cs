@@ -136,8 +136,8 @@ public class DotNetHelper : DXViewModelBase
 		var outputDir = IOHelper.CreateTempDir();
 		
 		// remove new lines and truncate for proper display in Nuget.Gallery web
-		author = author?.Replace('\n', ' ').Replace('\r', ' ').Replace('"', '\'').Truncate(200).TrimEnd('\\');
-		description = description?.Replace('\n', ' ').Replace('\r', ' ').Replace('"', '\'').Truncate(200).TrimEnd('\\');
+		author = author?.Replace('\n', ' ').Replace('\r', ' ').Replace('"', '\'').Truncate(200).TrimEnd('\\').Replace(",", "%2C").Replace(";", "%3B");
+		description = description?.Replace('\n', ' ').Replace('\r', ' ').Replace('"', '\'').Truncate(200).TrimEnd('\\').Replace(",", "%2C").Replace(";", "%3B");
 
 		var cmd = $"pack -o \"{outputDir}\" -c Release --no-build \"{csprojPath}\" " +
 			$"/p:Version={version} /p:IsPackable=True /p:PackageId={packageId}" +
