@@ -1,5 +1,8 @@
 // Stand-in for the vendor's community server and its client library StockSharp.Community (not available): an in-process server keeping its data in community.json (uploads in files/ beside it) in the folder named by env var STOCKSHARP_COMMUNITY_DIR, else Paths.AppDataPath.
+using System.Net;
+using System.Net.Sockets;
 using System.Security;
+using System.Text;
 using System.Text.Json;
 
 using Ecng.Common;
@@ -78,6 +81,8 @@ public static class Extensions
 
 public static class CommunityServicesRegistry
 {
+	static CommunityServicesRegistry() => CommunityStandIn.ServeFiles();
+
 	public static CommunityStandIn StandIn { get; } = new();
 	public static IProductClient ProductClient => StandIn;
 	public static IFileClient FileClient => StandIn;
@@ -218,6 +223,49 @@ public class CommunityStandIn : IAuthenticationClient, IProfileClient, IProductC
 		list.RemoveAll(f => f.Author == me.Id);
 		list.Add(new() { Author = me.Id.Value, Rating = rating, Text = comment, CreationDate = DateTimeOffset.Now });
 	});
+
+	// the server's file store: the program reads an uploaded file from https://stocksharp.com/file/{id}, which is mapped to a loopback HTTP server here
+	static readonly TcpListener _files = new(IPAddress.Loopback, 0);
+
+#pragma warning disable SYSLIB0014 // the program reads the files through WebRequest
+	sealed class FileAddress : IWebRequestCreate
+	{
+		public WebRequest Create(Uri uri) => WebRequest.Create($"http://{_files.LocalEndpoint}/file/{uri.Segments[^1]}");
+	}
+
+	internal static void ServeFiles()
+	{
+		_files.Start();
+		WebRequest.RegisterPrefix("https://stocksharp.com/file/", new FileAddress());
+#pragma warning restore SYSLIB0014
+		Task.Run(async () =>
+		{
+			while (true)
+				_ = AnswerAsync(await _files.AcceptTcpClientAsync());
+		});
+	}
+
+	// answers "GET /file/{id}" with the stored file, 404 when there is none
+	static async Task AnswerAsync(TcpClient client)
+	{
+		using (client)
+		{
+			var stream = client.GetStream();
+			using var reader = new StreamReader(stream, leaveOpen: true);
+			var target = (await reader.ReadLineAsync())?.Split(' ') is [_, var t, ..] ? t : "";
+			while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+			var dir = Path.Combine(Dir, "files");
+			var file = long.TryParse(target.Split('/')[^1], out var id) && Directory.Exists(dir) ? Directory.EnumerateFiles(dir, $"{id}_*").FirstOrDefault() : null;
+			var body = file == null ? [] : await File.ReadAllBytesAsync(file);
+			var type = Path.GetExtension(file ?? "").ToLowerInvariant() switch
+			{
+				".svg" => "image/svg+xml", ".png" => "image/png", ".jpg" or ".jpeg" => "image/jpeg", ".gif" => "image/gif", ".bmp" => "image/bmp", ".ico" => "image/x-icon",
+				_ => "application/octet-stream",
+			};
+			await stream.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 {(file == null ? "404 Not Found" : "200 OK")}\r\nContent-Type: {type}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+			await stream.WriteAsync(body);
+		}
+	}
 
 	public FileInfoMessage Upload(string fileName, byte[] body, bool isPublic, Action<long, long> progress, Func<bool> isCancelled)
 	{
