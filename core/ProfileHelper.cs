@@ -5,6 +5,8 @@ using System.Text.Json;
 
 using Ecng.Configuration;
 
+using Microsoft.AspNetCore.DataProtection;
+
 using StockSharp.Community;
 using StockSharp.Configuration;
 using StockSharp.Logging;
@@ -13,6 +15,9 @@ using StockSharp.Messages;
 public class ProfileHelper : BaseLogReceiver
 {
 	private record SavedCredentials(string Email, string Password);
+
+	// the saved password is encrypted with the user's data protection key (on Windows kept by DPAPI)
+	private static readonly IDataProtector _protector = DataProtectionProvider.Create("StockSharp.Installer").CreateProtector("credentials");
 
 	private readonly TaskCompletionSource _login = new(TaskCreationOptions.RunContinuationsAsynchronously);
 	private Func<ServerCredentials, Task<ServerCredentials>> _credentialsRequest;
@@ -62,7 +67,7 @@ public class ProfileHelper : BaseLogReceiver
 			Message = ConfigManager.GetService<IAuthenticationClient>().Login(cred);
 
 			if (cred.AutoLogon)
-				File.WriteAllText(CredentialsPath, JsonSerializer.Serialize(new SavedCredentials(cred.Email, new NetworkCredential(string.Empty, cred.Password).Password)));
+				File.WriteAllText(CredentialsPath, JsonSerializer.Serialize(new SavedCredentials(cred.Email, _protector.Protect(new NetworkCredential(string.Empty, cred.Password).Password))));
 			else if (saved)
 				File.Delete(CredentialsPath);
 
@@ -88,7 +93,7 @@ public class ProfileHelper : BaseLogReceiver
 	private static ServerCredentials LoadCredentials()
 	{
 		var saved = JsonSerializer.Deserialize<SavedCredentials>(File.ReadAllText(CredentialsPath));
-		return new() { Email = saved.Email, Password = new NetworkCredential(string.Empty, saved.Password).SecurePassword, AutoLogon = true };
+		return new() { Email = saved.Email, Password = new NetworkCredential(string.Empty, _protector.Unprotect(saved.Password)).SecurePassword, AutoLogon = true };
 	}
 
 	public async Task AcceptEULA()

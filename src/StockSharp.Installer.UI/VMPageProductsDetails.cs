@@ -49,7 +49,7 @@ namespace StockSharp.Installer.UI
 				new BBTag("i"    , "<span style=\"font-style:italic;\">"           , "</span>"                           ),
 				new BBTag("u"    , "<span style=\"text-decoration:underline;\">"   , "</span>"                           ),
 				new BBTag("center", "<div style=\"align:center;\">"                , "</div>"                            ),
-				new BBTag("size" , "<span style=\"font-size:${fontSize}%;\">"      , "</span>"                           , new BBAttribute("fontSize", string.Empty, c => sizes[((string)c.AttributeValue).To<int>()].To<string>())),
+				new BBTag("size" , "<span style=\"font-size:${fontSize}%;\">"      , "</span>"                           , new BBAttribute("fontSize", string.Empty, c => int.TryParse((string)c.AttributeValue, out var size) && size >= 0 && size < sizes.Length ? sizes[size].To<string>() : "100")),
 				new BBTag("code" , "<pre class=\"prettyprint\">"                   , "</pre>"                            ),
 				new BBTag("img"  , "<img src=\"${content}\" />"                    , string.Empty, false, true           ),
 				new BBTag("quote", "<blockquote>"                                  , "</blockquote>"                     ),
@@ -77,10 +77,10 @@ namespace StockSharp.Installer.UI
 			var p = Product;
 			UpdatingDetails = true;
 			UpdateError = false;
-			DescriptionHtml = $"<html>{_parser.ToHtml(p.Product.Info?.Description ?? string.Empty)}</html>";
 
 			try
 			{
+				DescriptionHtml = $"<html>{_parser.ToHtml(p.Product.Info?.Description ?? string.Empty)}</html>";
 				await p.Product.EnsureProductDetailsAsync(force);
 
 				if (cnt != _version)

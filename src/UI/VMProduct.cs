@@ -1,6 +1,7 @@
 namespace StockSharp.Installer.UI
 {
 	using System;
+	using System.ComponentModel;
 	using System.Linq;
 	using System.Reflection;
 
@@ -90,6 +91,8 @@ namespace StockSharp.Installer.UI
 		}
 
 		private static readonly string[] _propNames = typeof(VMProduct).GetProperties(BindingFlags.Instance | BindingFlags.Public).Select(pi => pi.Name).ToArray();
+		private readonly Action _onRefresh;
+		private readonly PropertyChangedEventHandler _onParentChanged;
 
 		public VMProduct(VMPageProductsList parent, Product product)
 		{
@@ -98,10 +101,11 @@ namespace StockSharp.Installer.UI
 			ParentPage = parent ?? throw new ArgumentNullException(nameof(parent));
 			Product = product;
 
-			Product.Refresh += () => XamlHelper.GuiAsync(Dispatcher, Product_OnRefresh);
-			Product.InstalledVersionChanged += () => XamlHelper.GuiAsync(Dispatcher, Product_OnRefresh);
+			_onRefresh = () => XamlHelper.GuiAsync(Dispatcher, Product_OnRefresh);
+			Product.Refresh += _onRefresh;
+			Product.InstalledVersionChanged += _onRefresh;
 
-			parent.PropertyChanged += (sender, args) =>
+			parent.PropertyChanged += _onParentChanged = (sender, args) =>
 			{
 				if (args.PropertyName == nameof(VMPageProductsList.SelectedProduct))
 					RaisePropertyChanged(nameof(IsSelected));
@@ -110,6 +114,9 @@ namespace StockSharp.Installer.UI
 
 		protected override void DisposeManaged()
 		{
+			Product.Refresh -= _onRefresh;
+			Product.InstalledVersionChanged -= _onRefresh;
+			ParentPage.PropertyChanged -= _onParentChanged;
 			Author = null;
 			base.DisposeManaged();
 		}

@@ -3,6 +3,7 @@ using System.Net;
 using Ecng.Configuration;
 
 using StockSharp.Community;
+using StockSharp.Configuration;
 using StockSharp.Logging;
 
 using Xunit;
@@ -82,6 +83,7 @@ public class ServicesTests
 		profile.Register(_ => Task.FromResult(cred), null);
 		profile.Start();
 		await profile.LoginTask.WaitAsync(_timeout);
+		Assert.DoesNotContain("\"pw\"", File.ReadAllText(Path.Combine(Paths.AppDataPath, "credentials.json")));
 
 		profile = CreateProfile();
 		profile.Register(_ => throw new InvalidOperationException("asked again"), ex => Assert.Fail(ex.Message));

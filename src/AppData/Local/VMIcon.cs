@@ -221,6 +221,7 @@ namespace StockSharp.Installer.UI
 				}
 				catch (Exception ex)
 				{
+					_icons.Remove(icon.FileUri);
 					tcs.TrySetException(ex);
 					throw;
 				}
@@ -269,6 +270,7 @@ namespace StockSharp.Installer.UI
 				}
 				catch (Exception ex)
 				{
+					_icons.Remove(icon.FileUri);
 					tcs.TrySetException(ex);
 					throw;
 				}

@@ -71,6 +71,10 @@ namespace StockSharp.Installer.UI
 					Message = await FindUserAsync(_id.Value, this, _cts.Token);
 					break;
 				}
+				catch (OperationCanceledException) when (_cts.IsCancellationRequested)
+				{
+					return;
+				}
 				catch (Exception ex)
 				{
 					this.AddErrorLog("FindUser error: {0}", ex);
@@ -154,7 +158,7 @@ namespace StockSharp.Installer.UI
 					{
 						_throttle.Release();
 					}
-				}, token);
+				}, token).ContinueWith(_ => tcs.TrySetCanceled(), TaskContinuationOptions.OnlyOnCanceled);
 
 				return tcs.Task;
 			});

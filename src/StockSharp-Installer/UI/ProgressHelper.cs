@@ -36,6 +36,7 @@ public class ProgressHelper : BaseLogReceiver, IInstallerStatusReport, INotifyPr
 			StatusMessage = status;
 			StatusTooltip = error == null ? null : $"{error.GetType().Name}\n{error.Message}";
 			RaisePropertyChanged(nameof(StatusMessage));
+			RaisePropertyChanged(nameof(StatusTooltip));
 
 			if (reset)
 			{
@@ -43,6 +44,7 @@ public class ProgressHelper : BaseLogReceiver, IInstallerStatusReport, INotifyPr
 				StatusMessage = string.Empty;
 				StatusTooltip = null;
 				RaisePropertyChanged(nameof(StatusMessage));
+				RaisePropertyChanged(nameof(StatusTooltip));
 			}
 		}
 		catch (Exception)
