@@ -34,6 +34,4 @@ public static class InstallerHelper
 	public static string NormalizePath(string path) => Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
 
 	public static bool CheckDirContainsAnything(string path) => Directory.EnumerateFileSystemEntries(path).Any();
-
-	public static bool IsCompletedSuccessfully(Task task) => task.IsCompletedSuccessfully;
 }

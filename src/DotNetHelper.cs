@@ -36,7 +36,7 @@ public class DotNetHelper : DXViewModelBase
 
 	private void EnsureDotNetInstallation()
 	{
-		if (!StringHelper.IsEmpty(_path))
+		if (!_path.IsEmpty())
 		{
 			IsDotNetInstallOk = true;
 			return;

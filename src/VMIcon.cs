@@ -85,7 +85,7 @@ namespace StockSharp.Installer.UI
 
 			FileUri = picId > 0
 				? new Uri($"https://stocksharp.com/file/{picId}", UriKind.Absolute)
-				: (canUseDefault ? new Uri("https://stocksharp.com/images/svg/stocksharp.svg", UriKind.Absolute) : (Uri)null);
+				: (canUseDefault ? new Uri("https://stocksharp.com/images/svg/stocksharp.svg", UriKind.Absolute) : null);
 			Name = $"picture({picId})";
 
 			if (FileUri != null)

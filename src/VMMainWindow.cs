@@ -107,7 +107,7 @@ namespace StockSharp.Installer.UI
 
 			if (_isAutorunEnabled != PageSettings.AutoRun)
 			{
-				ManagedWinApiHelper.UpdateAutoRun("StockSharp_Installer", $"\"{Assembly.GetEntryAssembly().Location}\" /tray", PageSettings.AutoRun);
+				ManagedWinApiHelper.UpdateAutoRun("StockSharp_Installer", $"\"{Assembly.GetEntryAssembly().Location}\" {Xaml.App.HideOnStartupArg}", PageSettings.AutoRun);
 				_isAutorunEnabled = PageSettings.AutoRun;
 			}
 		}

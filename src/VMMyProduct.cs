@@ -257,7 +257,7 @@ namespace StockSharp.Installer.UI
 			PackageId = PackageId?.Trim() ?? string.Empty;
 
 			if (!PackageIdValidator.IsValidPackageId(PackageId) ||
-				PackageId.Length > 100)
+				PackageId.Length > PackageIdValidator.MaxPackageIdLength)
 				throw new ArgumentException(LocalizedStrings.Str2765Params.Put(LocalizedStrings.NugetPackageId));
 
 			DocUrl = DocUrl?.Trim();

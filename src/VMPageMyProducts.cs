@@ -172,7 +172,7 @@ namespace StockSharp.Installer.UI
 
 			if (_searches.TryGetValue(txt, out var search))
 			{
-				if (InstallerHelper.IsCompletedSuccessfully(search.Task.Task) && (now - search.RequestTime) < _searchMaxAge)
+				if (search.Task.Task.IsCompletedSuccessfully && (now - search.RequestTime) < _searchMaxAge)
 				{
 					UserSearchResults = search.Task.Task.Result;
 					return;

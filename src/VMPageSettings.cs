@@ -163,8 +163,7 @@ namespace StockSharp.Installer.UI
 			if (!_verNotificationStatus.TryGetValue(identity.Id, out var existing))
 				return true;
 			
-			var result = identity.Version != existing.Version;
-			return result;
+			return identity.Version != existing.Version;
 		}
 
 		public bool AutoRun
